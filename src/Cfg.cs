@@ -146,8 +146,8 @@ namespace soldavex.ValheimMods {
             // The name list is comma separated with no spaces. A trailing asterisk matches a
             // prefix and a leading asterisk matches a suffix, so "Sil*" matches "Silver" and
             // "*per" matches "Copper".
-            ignoredPinNames.ConfigEntry = _instance.Config.Bind<string>("C - Ignore", "Pin Names", "Silver,Obsidian,Copper,Tin", "Ignore location pins with these names (comma separated, no spaces). A string ending with an asterisk (*) will match any pin name starFire,House,Pin,Portal,Start,Haldir,Hildir,Death,Bed,Shout,Boss,Player,RandomEvent,Ping,EventAreating with that string. A string beginning with an asterisk (*) will match any pin name ending with that string.@");
-            ignoredPinTypes.ConfigEntry = _instance.Config.Bind<string>("C - Ignore", "Pin Types", "Shout,Ping", "Ignore location pins of these types (comma separated, no spaces). Types include: .@");
+            ignoredPinNames.ConfigEntry = _instance.Config.Bind<string>("C - Ignore", "Pin Names", "Silver,Obsidian,Copper,Tin", "Ignore location pins with these names (comma separated, no spaces). A string ending with an asterisk (*) will match any pin name starting with that string. A string beginning with an asterisk (*) will match any pin name ending with that string.@");
+            ignoredPinTypes.ConfigEntry = _instance.Config.Bind<string>("C - Ignore", "Pin Types", "Shout,Ping", "Ignore location pins of these types (comma separated, no spaces). Types include: Fire,House,Pin,Portal,Start,Haldir,Hildir,Death,Bed,Shout,Boss,Player,RandomEvent,Ping,EventArea.@");
 
             colorCompass = _instance.Config.Bind("E - Compass Colors", "Compass Color", Color.white, "(Optional) Adjust the main color of the compass.");
             colorPins = _instance.Config.Bind("E - Compass Colors", "Pin Color", Color.white, "(Optional) Adjust the color of the location pins on the compass.");

@@ -267,9 +267,9 @@ namespace soldavex.ValheimMods
                                     m.IsActivePortal = zdo.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) != ZDOID.None;
                                     m.Label = zdo.GetString(ZDOVars.s_tag, m.Label);
                                 }
-                                if (m.Type.Group == MarkerGroup.Cart || m.Type.Group == MarkerGroup.Unknown)
+                                if (m.Type.Group == MarkerGroup.Cart || m.Type.Group == MarkerGroup.Ship || m.Type.Group == MarkerGroup.Unknown)
                                 {
-                                    // Set to carts always and others if unknown
+                                    // Set to carts and ships always and others if unknown
                                     m.Label = zdo.GetString(ZDOVars.s_text, m.Label);
                                 }
                             }
@@ -510,8 +510,8 @@ namespace soldavex.ValheimMods
                     marker.Type = s_dmm.MarkerTypes[prefabHash];
 
                     marker.IsActivePortal = false;
-                    // Defaults to the localized piece name. A portal tag or cart text takes its
-                    // place when present.
+                    // Defaults to the localized piece name. A portal tag or cart or ship text takes
+                    // its place when present.
                     marker.Label = Localization.instance.Localize(marker.Type.Name);
 
                     // Be careful not to duplicate portals.
@@ -522,7 +522,7 @@ namespace soldavex.ValheimMods
                     }
 
                     // Only update label if it is set since we rename parents now
-                    if (marker.Type.Group == MarkerGroup.Cart)
+                    if (marker.Type.Group == MarkerGroup.Cart || marker.Type.Group == MarkerGroup.Ship)
                     {
                         marker.Label = zdo.GetString(ZDOVars.s_text, marker.Label);
                     }
@@ -798,6 +798,11 @@ namespace soldavex.ValheimMods
 
         public static void SettingChanged_MapPins(object sender, EventArgs e)
         {
+            // The drawn pins and name tags go, so the next UpdatePins draws them under the new settings.
+            foreach (MarkerData m in s_dmm.Markers.Values)
+            {
+                MarkerData.Destroy(m);
+            }
         }
 
 

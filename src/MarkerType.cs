@@ -12,7 +12,7 @@ public enum MarkerGroup
     Cart,
     Portal,
     ActivePortal,
-
+    Unknown,
 }
 
 /// <summary>

@@ -4,7 +4,6 @@ using HarmonyLib;
 using UnityEngine;
 
 using soldavex.ModSdk;
-using UnityEngine.Rendering;
 
 namespace soldavex.ValheimMods;
 
