@@ -17,16 +17,18 @@ namespace HUDCompassExample
             map.AddPin(new Vector3(0f, 0f, 900f), Minimap.PinType.Icon2, "Far tower", true, false);
             Host.Frame();
 
-            Console.WriteLine("Compass pins (strip x, scale, shown):");
+            System.Console.WriteLine("Compass pins (name, position on the strip, scale, shown):");
             Transform pins = Hud.instance.m_rootObject.transform.Find("Compass").Find("Mask").Find("Pins");
-            foreach (Transform pin in pins)
+            foreach (Minimap.PinData pin in map.m_pins.Concat(HUDCompass.s_dmm.PinData))
             {
-                Console.WriteLine($"  {pin.name,-28} x={pin.localPosition.x,8:F1} scale={pin.localScale.x:F2} shown={pin.gameObject.activeSelf}");
+                Transform t = pins.Find(pin.m_pos.ToString());
+                System.Console.WriteLine(t == null ? $"  {pin.m_name,-12} not on the compass"
+                    : $"  {pin.m_name,-12} x={t.localPosition.x,7:F1} scale={t.localScale.x:F2} shown={t.gameObject.activeSelf}");
             }
-            Console.WriteLine("Dynamic map markers (type, label, position):");
+            System.Console.WriteLine("Dynamic map markers (type, label, position):");
             foreach (MarkerData m in HUDCompass.s_dmm.Markers.Values)
             {
-                Console.WriteLine($"  {m.Type.Group,-8} {m.Label,-12} {m.Position} drawn={m.Marker != null}");
+                System.Console.WriteLine($"  {m.Type.Group,-8} {m.Label,-12} {m.Position} drawn={m.Marker != null}");
             }
         }
     }

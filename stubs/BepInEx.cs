@@ -160,6 +160,7 @@ namespace BepInEx.Configuration
         readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
         // Values read from the file, kept for entries that are bound later.
         readonly Dictionary<(string, string), string> m_fileValues = new Dictionary<(string, string), string>();
+        string m_lastSaved;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -202,9 +203,11 @@ namespace BepInEx.Configuration
             }
         }
 
-        /// <summary>Reads the file again; each entry whose value changed raises SettingChanged.</summary>
+        /// <summary>Reads the file again, unless it is as this process last wrote it; each entry
+        /// whose value changed raises SettingChanged.</summary>
         public void Reload()
         {
+            if (File.ReadAllText(ConfigFilePath) == m_lastSaved) return;
             ReadFile();
             foreach (ConfigEntryBase entry in m_entries.ToList())
             {
@@ -230,7 +233,8 @@ namespace BepInEx.Configuration
                     lines.Add("");
                 }
             }
-            File.WriteAllLines(ConfigFilePath, lines);
+            m_lastSaved = string.Join(Environment.NewLine, lines) + Environment.NewLine;
+            File.WriteAllText(ConfigFilePath, m_lastSaved);
         }
     }
 
