@@ -2,10 +2,11 @@ using System.IO;
 using BepInEx;
 using HarmonyLib;
 using HUDCompassExample;
+using soldavex.ValheimMods;
 using UnityEngine;
 using Xunit;
 
-namespace HUDCompass.Tests
+namespace HUDCompassTests
 {
     public class CompassTests : HostTest
     {
@@ -53,6 +54,7 @@ namespace HUDCompass.Tests
             var pins = AddPins(("Camp", new Vector3(10f, 0f, 20f)), ("Ore vein", new Vector3(20f, 0f, 20f)),
                 ("Old tower", new Vector3(30f, 0f, 20f)), ("Kept", new Vector3(40f, 0f, 20f)), ("Far", new Vector3(0f, 0f, 2000f)));
             Minimap.PinData fire = Map.AddPin(new Vector3(60f, 0f, 20f), Minimap.PinType.Icon0, "Hearth", true, false);
+            Host.Frame();
             using (Setting("C - Ignore", "Pin Names", "Camp,Ore*,*tower"))
             using (Setting("C - Ignore", "Pin Types", "Fire"))
             using (Setting("J - Visibility", "Always Visible", "Far"))
@@ -131,11 +133,11 @@ namespace HUDCompass.Tests
         {
             Minimap.PinData other = new Minimap.PinData { m_name = "Friend", m_pos = new Vector3(5f, 0f, 30f), m_type = Minimap.PinType.Player, m_ownerID = 7L };
             Map.m_playerPins.Add(other);
-            var behavior = Entry<soldavex.ValheimMods.HUDCompass.PlayerPinBehavior>("B - Compass Display", "Player Pin Visibility");
+            var behavior = Entry<HUDCompass.PlayerPinBehavior>("B - Compass Display", "Player Pin Visibility");
             var myPin = Entry<bool>("B - Compass Display", "Show My Player Pin");
             try
             {
-                behavior.Value = soldavex.ValheimMods.HUDCompass.PlayerPinBehavior.ForceOff;
+                behavior.Value = HUDCompass.PlayerPinBehavior.ForceOff;
                 Host.Player.OnSpawned();
                 Assert.False(ZNet.instance.m_publicReferencePosition);
                 Assert.False(Map.m_publicPosition.isOn);
@@ -143,7 +145,7 @@ namespace HUDCompass.Tests
                 Host.Frame();
                 Assert.Null(CompassPin(other.m_pos));
 
-                behavior.Value = soldavex.ValheimMods.HUDCompass.PlayerPinBehavior.ForceOn;
+                behavior.Value = HUDCompass.PlayerPinBehavior.ForceOn;
                 Map.m_publicPosition.isOn = false;
                 Map.OnTogglePublicPosition();
                 Assert.True(ZNet.instance.m_publicReferencePosition);
@@ -154,7 +156,7 @@ namespace HUDCompass.Tests
             }
             finally
             {
-                behavior.Value = soldavex.ValheimMods.HUDCompass.PlayerPinBehavior.PlayerChoice;
+                behavior.Value = HUDCompass.PlayerPinBehavior.PlayerChoice;
                 Map.m_playerPins.Remove(other);
             }
         }

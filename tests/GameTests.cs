@@ -5,7 +5,7 @@ using soldavex.ValheimMods;
 using UnityEngine;
 using Xunit;
 
-namespace HUDCompass.Tests
+namespace HUDCompassTests
 {
     public class GameTests : HostTest
     {

@@ -5,11 +5,11 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-namespace HUDCompass.Tests
+namespace HUDCompassTests
 {
     public class MarkerTests : HostTest
     {
-        static MarkerData Marker(ZDO zdo) => global::soldavex.ValheimMods.HUDCompass.s_dmm.Markers.TryGetValue(zdo.m_uid, out MarkerData m) ? m : null;
+        static MarkerData Marker(ZDO zdo) => HUDCompass.s_dmm.Markers.TryGetValue(zdo.m_uid, out MarkerData m) ? m : null;
         static GameObject SceneObject(ZDO zdo) => ZNetScene.instance.FindInstance(zdo).gameObject;
 
         [Fact]
@@ -22,7 +22,7 @@ namespace HUDCompass.Tests
             Assert.Equal(Color.cyan, Marker(Host.CartZdo).Marker.GetComponent<Image>().color);
             Assert.Equal(new Color(1f, 153f / 255f, 51f / 255f), Marker(Host.PortalZdo).Marker.GetComponent<Image>().color);
             Assert.Equal("home", Marker(Host.PortalZdo).Label);
-            Assert.Equal(new[] { "ActivePortal", "Cart", "Ship" }, global::soldavex.ValheimMods.HUDCompass.s_dmm.PinData.Select(p => p.m_name).OrderBy(n => n));
+            Assert.Equal(new[] { "ActivePortal", "Cart", "Ship" }, HUDCompass.s_dmm.PinData.Select(p => p.m_name).OrderBy(n => n));
 
             SceneObject(Host.ShipZdo).GetComponent<Ship>().m_controlled = true;
             using (Setting("G - Dynamic Types", "Show Carts", false))
@@ -38,16 +38,19 @@ namespace HUDCompass.Tests
             ZDOMan.instance.DestroyZDO(raft);
             Assert.Null(Marker(raft));
 
-            new World().LoadWorld();
-            Assert.Empty(global::soldavex.ValheimMods.HUDCompass.s_dmm.Markers);
+            ZNet.instance.RPC_ClientHandshake(null, false, "");
+            Assert.Empty(HUDCompass.s_dmm.Markers);
             Host.Player.OnSpawned();
-            Assert.Equal(3, global::soldavex.ValheimMods.HUDCompass.s_dmm.Markers.Count);
+            new World().LoadWorld();
+            Assert.Empty(HUDCompass.s_dmm.Markers);
+            Host.Player.OnSpawned();
+            Assert.Equal(3, HUDCompass.s_dmm.Markers.Count);
         }
 
         [Fact]
         public void ServerSendsMarkersToAJoiningClientWhichAddsThem()
         {
-            var dmm = global::soldavex.ValheimMods.HUDCompass.s_dmm;
+            var dmm = HUDCompass.s_dmm;
             var peer = new ZNetPeer { m_uid = 2L, m_playerName = "Client" };
             ZNet.instance.m_peers.Add(peer);
             ZRoutedRpc.instance.m_sent.Clear();

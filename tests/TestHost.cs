@@ -7,7 +7,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace HUDCompass.Tests
+namespace HUDCompassTests
 {
     /// <summary>One plug-in, started once by the example's host, shared by all tests in sequence.</summary>
     public abstract class HostTest
