@@ -7,7 +7,6 @@ namespace soldavex.ModSdk
     internal interface ISyncableEntry
     {
         ConfigEntryBase Entry { get; }
-        bool Synced { get; }
         void SetServerValue(string text); // null drops the server's value
     }
 
@@ -31,7 +30,8 @@ namespace soldavex.ModSdk
                 m_entry = value;
                 if (value == null) return;
                 value.SettingChanged += m_handler; // the very delegate passed in, so callers can -= it
-                if (m_synced) value.SettingChanged += ServerConfiguration.Instance.OnSyncedChanged;
+                if (!m_synced) return;
+                value.SettingChanged += ServerConfiguration.Instance.OnSyncedChanged;
                 ServerConfiguration.Instance.Add(this);
             }
         }
@@ -45,7 +45,6 @@ namespace soldavex.ModSdk
         public bool IsKeyPressed() => Value is KeyboardShortcut k && k.IsDown();
 
         ConfigEntryBase ISyncableEntry.Entry => m_entry;
-        bool ISyncableEntry.Synced => m_synced;
 
         void ISyncableEntry.SetServerValue(string text)
         {

@@ -27,12 +27,11 @@ namespace soldavex.ModSdk
         }
 
         internal void Add(ISyncableEntry entry) { if (!m_entries.Contains(entry)) m_entries.Add(entry); }
-        ISyncableEntry Find(string section, string key) => m_entries.FirstOrDefault(e => e.Entry?.Definition.Section == section && e.Entry.Definition.Key == key);
+        ISyncableEntry Find(string section, string key) => m_entries.FirstOrDefault(e => e.Entry.Definition.Section == section && e.Entry.Definition.Key == key);
 
-        List<ISyncableEntry> Synced() => m_entries.Where(e => e.Synced && e.Entry != null).ToList();
         // One routed call carries every synced entry as lines "section\tkey\tvalue".
         void SendTo(long peer) => ZRoutedRpc.instance?.InvokeRoutedRPC(peer, m_rpcName,
-            string.Join("\n", Synced().Select(e => $"{e.Entry.Definition.Section}\t{e.Entry.Definition.Key}\t{e.Entry.GetSerializedValue()}")));
+            string.Join("\n", m_entries.Select(e => $"{e.Entry.Definition.Section}\t{e.Entry.Definition.Key}\t{e.Entry.GetSerializedValue()}")));
 
         // A synced entry changed: a server sends the values to every client.
         internal void OnSyncedChanged(object sender, EventArgs e)
@@ -46,7 +45,7 @@ namespace soldavex.ModSdk
             if (ZNet.instance == null || ZNet.instance.IsServer()) return;
             foreach (string[] p in payload.Split('\n').Select(l => l.Split(new[] { '\t' }, 3)).Where(p => p.Length == 3))
             {
-                try { if (Find(p[0], p[1]) is ISyncableEntry e && e.Synced) e.SetServerValue(p[2]); }
+                try { Find(p[0], p[1])?.SetServerValue(p[2]); }
                 catch (Exception ex) { Logging.Instance.Warning($"{p[1]}: {ex.Message}"); }
             }
         }
@@ -93,7 +92,7 @@ namespace soldavex.ModSdk
         [HarmonyPatch(typeof(ZNet), nameof(ZNet.Shutdown))]
         static class ZNet_Shutdown_Patch
         {
-            static void Postfix() => Instance.Synced().ForEach(e => e.SetServerValue(null));
+            static void Postfix() => Instance.m_entries.ForEach(e => e.SetServerValue(null));
         }
     }
 }
