@@ -30,6 +30,8 @@ namespace HUDCompassExample
             {
                 System.Console.WriteLine($"  {m.Type.Group,-8} {m.Label,-12} {m.Position} drawn={m.Marker != null}");
             }
+            // The game quits: the plug-in's object is destroyed, and the mod unloads.
+            UnityEngine.Object.Destroy(Host.Plugin.gameObject);
         }
     }
 }

@@ -152,7 +152,6 @@ public class EffectList
 
 public class Attack
 {
-    public string m_attackAnimation = "";
     public Attack Clone() => (Attack)MemberwiseClone();
 }
 
@@ -171,7 +170,6 @@ public class ItemDrop : MonoBehaviour
 
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
-        public int m_stack = 1;
         public ItemData Clone() => (ItemData)MemberwiseClone();
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine: the engine can't be had here. Plain data and the object rules the
 // mod relies on (destroyed objects compare null, Find, child enumeration, AddComponent runs
-// Awake, Instantiate copies children and components). Rotation is a yaw about Y only.
+// Awake, Destroy runs OnDestroy, Instantiate copies children and components). Rotation is a
+// yaw about Y only.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -26,7 +27,7 @@ namespace UnityEngine
         {
             if (IsNull(o)) return;
             if (o is GameObject go) go.DestroyAll();
-            else if (o is Component c) { c.m_destroyed = true; c.gameObject.m_components.Remove(c); }
+            else if (o is Component c) { (c as MonoBehaviour)?.RunOnDestroy(); c.m_destroyed = true; c.gameObject.m_components.Remove(c); }
             else o.m_destroyed = true;
         }
 
@@ -103,6 +104,7 @@ namespace UnityEngine
         internal void DestroyAll()
         {
             foreach (Transform child in transform) child.gameObject.DestroyAll();
+            foreach (MonoBehaviour mb in m_components.OfType<MonoBehaviour>().ToList()) mb.RunOnDestroy();
             foreach (Component c in m_components) c.m_destroyed = true;
             transform.SetParent(null);
             m_destroyed = true;
@@ -155,8 +157,11 @@ namespace UnityEngine
         {
             if (m_awoken) return;
             m_awoken = true;
-            GetType().GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, null);
+            Run("Awake");
         }
+        /// <summary>Destroying an awoken behaviour runs its OnDestroy, as Unity does.</summary>
+        internal void RunOnDestroy() { if (m_awoken) Run("OnDestroy"); }
+        void Run(string method) => GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, null);
         internal override Component CloneComponent() { var c = (MonoBehaviour)base.CloneComponent(); c.m_awoken = false; return c; }
     }
 
@@ -182,8 +187,6 @@ namespace UnityEngine
         }
 
         public Transform parent { get => m_parent; set => SetParent(value); }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int i) => m_children[i];
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -249,9 +252,6 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float f) => new Vector2(a.x * f, a.y * f);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
@@ -264,8 +264,6 @@ namespace UnityEngine
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
-        public static Vector3 up => new Vector3(0f, 1f, 0f);
-        public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;

@@ -26,6 +26,17 @@ namespace HUDCompassTests
         }
 
         [Fact]
+        public void DestroyingThePluginSavesTheConfigClearsMarkersAndUnpatches()
+        {
+            Entry<float>("B - Compass Display", "Compass Scale").Value = 2f;
+            Assert.NotEmpty(HUDCompass.s_dmm.Markers);
+            Object.Destroy(Host.Plugin.gameObject);
+            Assert.Empty(HUDCompass.s_dmm.Markers);
+            Assert.Empty(Harmony.GetPatchInfo(typeof(Hud).GetMethod("Update")).Owners);
+            Assert.Contains("Compass Scale = 2", File.ReadAllText(Host.Plugin.Config.ConfigFilePath));
+        }
+
+        [Fact]
         public void PinsSitByBearingScaleByDistanceAndFollowTheCamera()
         {
             var pins = AddPins(("Near right", new Vector3(50f, 0f, 0f)), ("Ahead", new Vector3(0f, 0f, 200f)),
