@@ -211,7 +211,6 @@ public class TextInput : MonoBehaviour
 {
     public static TextInput instance;
     public TextReceiver m_queuedSign;
-    public string m_topic;
     public int m_charLimit;
     public void Awake() => instance = this;
     public static bool IsVisible() => instance != null && instance.m_queuedSign != null;
@@ -219,7 +218,6 @@ public class TextInput : MonoBehaviour
     public void RequestText(TextReceiver sign, string topic, int charLimit)
     {
         m_queuedSign = sign;
-        m_topic = topic;
         m_charLimit = charLimit;
     }
 

@@ -270,7 +270,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float f) => new Vector3(a.x * f, a.y * f, a.z * f);
-        public static Vector3 operator *(float f, Vector3 a) => a * f;
         public static Vector3 operator /(Vector3 a, float f) => new Vector3(a.x / f, a.y / f, a.z / f);
         public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -308,7 +307,7 @@ namespace UnityEngine
     }
 
     /// <summary>The host sets the clock, screen, keys and fog; nothing here runs by itself.</summary>
-    public static class Time { public static float time; public static float deltaTime; }
+    public static class Time { public static float time; }
     public static class Screen { public static int width = 1920; public static int height = 1080; }
     public static class RenderSettings { public static bool fog; public static float fogDensity; }
 
