@@ -82,8 +82,8 @@ namespace soldavex.ValheimMods {
             showHideCompass = new DelegatedConfigEntry<bool>(HUDCompass.SettingChanged_ShowCompass, false);
             compassToggle = new DelegatedConfigEntry<BepInEx.Configuration.KeyboardShortcut>(false);
 
-            ignoredPinNames = new DelegatedConfigEntry<string>(HUDCompass.SettingChanged_IgnoredNames, false);
-            ignoredPinTypes = new DelegatedConfigEntry<string>(HUDCompass.SettingChanged_IgnoredTypes, false);
+            ignoredPinNames = new DelegatedConfigEntry<string>(HUDCompass.SettingChanged_IgnoredNames, true);
+            ignoredPinTypes = new DelegatedConfigEntry<string>(HUDCompass.SettingChanged_IgnoredTypes, true);
             alwaysVisible = new DelegatedConfigEntry<string>(HUDCompass.SettingChanged_VisibleBehavior, true);
             // The distance limits, like other entries constructed without a handler, get no change
             // callback. Their current value is only seen where it is read.
@@ -92,9 +92,9 @@ namespace soldavex.ValheimMods {
             playerPinBehavior = new DelegatedConfigEntry<HUDCompass.PlayerPinBehavior>(HUDCompass.SettingChanged_PlayerPinBehavior, true);
             compassShowMyPlayerPin = new DelegatedConfigEntry<bool>(HUDCompass.SettingChanged_ShowMyPlayerPin, false);
 
-            showShips = new DelegatedConfigEntry<bool>(false);
-            showCarts = new DelegatedConfigEntry<bool>(false);
-            showPortals = new DelegatedConfigEntry<bool>(false);
+            showShips = new DelegatedConfigEntry<bool>(true);
+            showCarts = new DelegatedConfigEntry<bool>(true);
+            showPortals = new DelegatedConfigEntry<bool>(true);
             // The map pin visibility and map name entries share one handler, so changing either
             // rebuilds the dynamic map pins the same way.
             showDynamicPinsOnMap = new DelegatedConfigEntry<bool>(DynamicMapMarkers.SettingChanged_MapPins, true);

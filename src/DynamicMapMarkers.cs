@@ -323,12 +323,11 @@ namespace soldavex.ValheimMods
 
         private static void AddMarkerFromServer(ZDOID zdoid, int prefabHash, Vector3 position, long creator, bool active, string label)
         {
-            if (!s_dmm.Markers.ContainsKey(zdoid))
+            // A prefab hash this client did not find while building marker types is skipped.
+            if (!s_dmm.Markers.ContainsKey(zdoid) && s_dmm.MarkerTypes.TryGetValue(prefabHash, out MarkerType type))
             {
                 MarkerData marker = new MarkerData();
-                // Throws when the server knows a prefab hash this client did not find while
-                // building marker types.
-                marker.Type = s_dmm.MarkerTypes[prefabHash];
+                marker.Type = type;
                 marker.Zdoid = zdoid;
                 marker.Position = position;
                 marker.Creator = creator;
@@ -397,11 +396,11 @@ namespace soldavex.ValheimMods
             // Initialize dict with portals
             List<MarkerType> markerTypesToAdd = new List<MarkerType>()
             {
-                new MarkerType("portal_wood", s_dmm.PortalMarkerSprite, "$piece_portal", MarkerGroup.Portal, Minimap.PinType.Icon4, Cfg.showPortals.ConfigEntry),
-                new MarkerType("portal_stone", s_dmm.PortalMarkerSprite, "$piece_portal_stone", MarkerGroup.Portal, Minimap.PinType.Icon4, Cfg.showPortals.ConfigEntry),
-                new MarkerType("portal_obsidian", s_dmm.PortalMarkerSprite, "$piece_portal_obsidian", MarkerGroup.Portal, Minimap.PinType.Icon4, Cfg.showPortals.ConfigEntry),
-                new MarkerType("portal_ancient", s_dmm.PortalMarkerSprite, "$piece_portal_ancient", MarkerGroup.Portal, Minimap.PinType.Icon4, Cfg.showPortals.ConfigEntry),
-                new MarkerType("portal_blackmarble", s_dmm.PortalMarkerSprite, "$piece_portal_blackmarble", MarkerGroup.Portal, Minimap.PinType.Icon4, Cfg.showPortals.ConfigEntry)
+                new MarkerType("portal_wood", s_dmm.PortalMarkerSprite, "$piece_portal", MarkerGroup.Portal, Minimap.PinType.Icon4, Cfg.showPortals),
+                new MarkerType("portal_stone", s_dmm.PortalMarkerSprite, "$piece_portal_stone", MarkerGroup.Portal, Minimap.PinType.Icon4, Cfg.showPortals),
+                new MarkerType("portal_obsidian", s_dmm.PortalMarkerSprite, "$piece_portal_obsidian", MarkerGroup.Portal, Minimap.PinType.Icon4, Cfg.showPortals),
+                new MarkerType("portal_ancient", s_dmm.PortalMarkerSprite, "$piece_portal_ancient", MarkerGroup.Portal, Minimap.PinType.Icon4, Cfg.showPortals),
+                new MarkerType("portal_blackmarble", s_dmm.PortalMarkerSprite, "$piece_portal_blackmarble", MarkerGroup.Portal, Minimap.PinType.Icon4, Cfg.showPortals)
             };
 
             foreach (GameObject item in ObjectDB.instance.m_items)
@@ -416,7 +415,7 @@ namespace soldavex.ValheimMods
                         {
                             if (p.TryGetComponent<Piece>(out var piece))
                             {
-                                markerTypesToAdd.Add(new MarkerType(p.name, s_dmm.ShipMarkerSprite, piece.m_name, MarkerGroup.Ship, Minimap.PinType.None, Cfg.showShips.ConfigEntry));
+                                markerTypesToAdd.Add(new MarkerType(p.name, s_dmm.ShipMarkerSprite, piece.m_name, MarkerGroup.Ship, Minimap.PinType.None, Cfg.showShips));
                                 HUDCompass.Log.Debug("Found plan for " + p.name + " " + piece.m_name);
                             }
                         }
@@ -424,7 +423,7 @@ namespace soldavex.ValheimMods
                         {
                             if (p.TryGetComponent<Piece>(out var piece))
                             {
-                                markerTypesToAdd.Add(new MarkerType(p.name, s_dmm.CartMarkerSprite, piece.m_name, MarkerGroup.Cart, Minimap.PinType.None, Cfg.showCarts.ConfigEntry));
+                                markerTypesToAdd.Add(new MarkerType(p.name, s_dmm.CartMarkerSprite, piece.m_name, MarkerGroup.Cart, Minimap.PinType.None, Cfg.showCarts));
                                 HUDCompass.Log.Debug("Found plan for " + p.name + " " + piece.m_name);
                             }
                         }

@@ -146,7 +146,7 @@ namespace soldavex.ValheimMods
                 foreach (string prefix in wildcardPrefixes)
                 {
                     // Empty prefixes are skipped, since a bare "*" would otherwise match every
-                    // name; empty suffixes have no such guard and would match all.
+                    // name; empty suffixes likewise.
                     if (prefix.Length > 0 && name.Length >= prefix.Length && prefix == name.Substring(0, prefix.Length))
                     {
                         return true;
@@ -159,7 +159,7 @@ namespace soldavex.ValheimMods
             {
                 foreach (string suffix in wildcardSuffixes)
                 {
-                    if (name.Length >= suffix.Length && suffix == name.Substring(name.Length - suffix.Length))
+                    if (suffix.Length > 0 && name.Length >= suffix.Length && suffix == name.Substring(name.Length - suffix.Length))
                     {
                         return true;
                     }
@@ -482,8 +482,10 @@ namespace soldavex.ValheimMods
         {
             Sprite _checkedSprite = null;
             // Clones the map's pin prefab and takes the sprite of its "Checked" child for the
-            // check overlay.
-            _checkedSprite = UnityEngine.Object.Instantiate(spritePrefab)?.transform?.Find("Checked").gameObject.GetComponent<Image>()?.sprite;
+            // check overlay; the clone is destroyed again.
+            GameObject clone = UnityEngine.Object.Instantiate(spritePrefab);
+            _checkedSprite = clone?.transform?.Find("Checked")?.gameObject.GetComponent<Image>()?.sprite;
+            UnityEngine.Object.Destroy(clone);
             Log.Debug(_checkedSprite == null ? "Couldn't get checked sprite" : "Got checked sprite");
             return _checkedSprite;
         }
@@ -495,8 +497,7 @@ namespace soldavex.ValheimMods
             if (s_dmm.CheckedMarkerSprite == null)
                 return;
 
-            // The overlay child is created once and reused, so its colour is set only on first
-            // creation.
+            // The overlay child is created once and reused; its colour follows the pin each call.
             Transform t = po.transform.Find("checked");
             GameObject checkGO;
             if (t == null)
@@ -517,9 +518,6 @@ namespace soldavex.ValheimMods
                 img.type = Image.Type.Simple;
                 img.material = null;
                 img.sprite = s_dmm.CheckedMarkerSprite;
-                Color c = baseColor;
-                c.a *= alphaMultiplier;
-                img.color = c;
 
                 // Kept last so it draws above the pin icon.
                 checkGO.transform.SetAsLastSibling();
@@ -528,6 +526,9 @@ namespace soldavex.ValheimMods
             {
                 checkGO = t.gameObject;
             }
+            Color c = baseColor;
+            c.a *= alphaMultiplier;
+            checkGO.GetComponent<Image>().color = c;
 
             if (checkGO.activeInHierarchy != active)
                 checkGO.SetActive(active);
@@ -553,7 +554,7 @@ namespace soldavex.ValheimMods
             RectTransform objectMaskTransform = objectMask.AddComponent<RectTransform>();
             objectMaskTransform.SetParent(s_objectParent.transform, false);
             // The mask takes the compass sprite's size, so the strip is clipped to that width.
-            objectMaskTransform.sizeDelta = new Vector2(s_spriteCompass.rect.width, s_spriteCompass.rect.height);
+            objectMaskTransform.sizeDelta = s_spriteCompass == null ? Vector2.zero : new Vector2(s_spriteCompass.rect.width, s_spriteCompass.rect.height);
             objectMaskTransform.localScale = Vector3.one * Cfg.compassScale.Value;
             objectMaskTransform.anchoredPosition = Vector2.zero;
 
@@ -572,7 +573,7 @@ namespace soldavex.ValheimMods
             objectCompassTransform.SetParent(objectMask.transform, false);
             objectCompassTransform.localScale = Vector3.one;
             objectCompassTransform.anchoredPosition = Vector2.zero;
-            objectCompassTransform.sizeDelta = new Vector2(s_spriteCompass.rect.width, s_spriteCompass.rect.height);
+            objectCompassTransform.sizeDelta = s_spriteCompass == null ? Vector2.zero : new Vector2(s_spriteCompass.rect.width, s_spriteCompass.rect.height);
 
             Image objectCompassImage = s_objectCompass.AddComponent<Image>();
             objectCompassImage.sprite = s_spriteCompass;
@@ -601,7 +602,7 @@ namespace soldavex.ValheimMods
             objectPinsTransform.localScale = Vector3.one;
             objectPinsTransform.anchoredPosition = Vector2.zero;
             // Pins are sized to the mask so their positions share its centre with the strip.
-            objectPinsTransform.sizeDelta = new Vector2(s_spriteMask.rect.width, s_spriteMask.rect.height);
+            objectPinsTransform.sizeDelta = s_spriteMask == null ? Vector2.zero : new Vector2(s_spriteMask.rect.width, s_spriteMask.rect.height);
 
             // Starts hidden unless both enabled and shown.
             s_objectParent.SetActive(Cfg.enableCompass.Value && Cfg.showHideCompass.Value);

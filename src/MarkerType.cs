@@ -1,4 +1,4 @@
-using BepInEx.Configuration;
+using soldavex.ModSdk;
 using UnityEngine;
 
 namespace soldavex.ValheimMods;
@@ -25,7 +25,7 @@ public class MarkerType
     public Sprite Sprite { get; set; }
     public string Name { get; }
     public MarkerGroup Group { get; set; }
-    private ConfigEntry<bool> _showConifgEntry { get; }
+    private DelegatedConfigEntry<bool> _showConifgEntry { get; }
     public Minimap.PinType PinType { get; set; }
     
 
@@ -34,7 +34,7 @@ public class MarkerType
     /// </summary>
     public bool Show => _showConifgEntry.Value;
 
-    public MarkerType(string prefab, Sprite sprite, string name, MarkerGroup group, Minimap.PinType pintype, ConfigEntry<bool> show)
+    public MarkerType(string prefab, Sprite sprite, string name, MarkerGroup group, Minimap.PinType pintype, DelegatedConfigEntry<bool> show)
     {
         Prefab = prefab;
         // The stable hash is computed once here, for matching against prefab hashes.

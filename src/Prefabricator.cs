@@ -34,6 +34,7 @@ public class Prefabricator
 	public string Description { get; }
 	public System.Action<ItemDrop.ItemData> ConfigureItem { get; set; } = null;
 	public Color? TintColor { get; set; } = null;
+	private GameObject m_tintedPrefab;
 
 	public Prefabricator(string newPrefabName, string prototypeName, string newItemName, string description,
 		System.Action<ItemDrop.ItemData> configureItem = null)
@@ -75,11 +76,11 @@ public class Prefabricator
 			{
 				if (p.Prefab != null)
 				{
-					if (p.TintColor.HasValue)
+					if (p.TintColor.HasValue && p.m_tintedPrefab != p.Prefab)
 					{
-						// The tint is applied again on each scene Awake, replacing the materials
-						// every time.
+						// The tint is applied once to each copy, which outlives later scene loads.
 						Prefabricator.ApplyTintToMaterial( p.Prefab, p.TintColor.Value);
+						p.m_tintedPrefab = p.Prefab;
 					}
 				}
 			}

@@ -67,7 +67,7 @@ private static class TombStone_Setup_Patch
 		{
 			// positiveInfinity is the sentinel for a missing spawn point.
 			var spawnPt = zdo.GetVec3(ZDOVars.s_spawnPoint, Vector3.positiveInfinity);
-			if (spawnPt == Vector3.positiveInfinity)
+			if (spawnPt.Equals(Vector3.positiveInfinity))
 			{
 				TombstonePinPatches.Log.Warning("Can't find Tombstone spawn point in Setup");
 				return;
@@ -98,12 +98,12 @@ private static class TombStone_OnTakeAllSuccess_Patch
 
 		// Tries this mod's key first, then the game's spawn point for graves set up without it.
 		var spawnPt = zdo.GetVec3(TombstonePinPatches.c_HudKey, Vector3.positiveInfinity);
-		if (spawnPt == Vector3.positiveInfinity)
+		if (spawnPt.Equals(Vector3.positiveInfinity))
 		{
 			TombstonePinPatches.Log.Debug("Didn't find Tombstone custom key. Trying default spawn point.");
 			spawnPt = zdo.GetVec3(ZDOVars.s_spawnPoint, Vector3.positiveInfinity);
 		}
-		if (spawnPt == Vector3.positiveInfinity)
+		if (spawnPt.Equals(Vector3.positiveInfinity))
 		{
 			TombstonePinPatches.Log.Warning("Couldn't find Tombstone spawn point");
 			return;

@@ -57,6 +57,22 @@ namespace HUDCompassTests
             Assert.Equal(-256f, ahead.localPosition.x, 3);
             Assert.Equal(-512f, CompassStrip.localPosition.x, 3);
             RemovePins(pins);
+
+            // Without the compass image on a first load, the HUD still wakes and frames pass.
+            string folder = Path.Combine(Paths.ConfigPath, "HUDCompass");
+            File.Move(Path.Combine(folder, "compass.png"), Path.Combine(folder, "compass.off"));
+            HUDCompass.s_spriteCompass = HUDCompass.s_spriteMask = null;
+            try
+            {
+                new GameObject("Hud").AddComponent<Hud>();
+                Host.Frame();
+                Assert.Null(HUDCompass.s_spriteCompass);
+            }
+            finally
+            {
+                File.Move(Path.Combine(folder, "compass.off"), Path.Combine(folder, "compass.png"));
+                new GameObject("Hud").AddComponent<Hud>();
+            }
         }
 
         [Fact]

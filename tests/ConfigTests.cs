@@ -26,12 +26,16 @@ namespace HUDCompassTests
                 var calls = ZRoutedRpc.instance.m_sent.Where(c => c.target == 4L && c.method.EndsWith(".ServerConfig")).ToList();
                 Assert.Equal(3, calls.Count);
                 Assert.Contains("Enable Compass\tFalse", (string)calls[1].args[0]);
+                foreach (string key in new[] { "Pin Names", "Pin Types", "Show Ships", "Show Carts", "Show Portals" })
+                    Assert.Contains("\t" + key + "\t", (string)calls[1].args[0]);
 
                 ZNet.instance.m_isServer = false;
                 ZRoutedRpc.instance.HandleRoutedRPC(1L, calls[1].method, calls[1].args);
                 Assert.False(Cfg.enableCompass.Value);
                 Assert.True(enable.Value);
                 Assert.False(CompassRoot.gameObject.activeSelf);
+                ZRoutedRpc.instance.HandleRoutedRPC(1L, calls[1].method, new object[] { "G - Dynamic Types\tShow Ships\tfalse" });
+                Assert.False(HUDCompass.s_dmm.MarkerTypes.Values.First(t => t.Group == MarkerGroup.Ship).Show);
 
                 ZNet.instance.Shutdown();
                 Assert.True(Cfg.enableCompass.Value);

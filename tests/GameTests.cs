@@ -26,6 +26,15 @@ namespace HUDCompassTests
                 Assert.Contains(pin, Map.m_pins);
                 tomb.OnTakeAllSuccess();
                 Assert.DoesNotContain(pin, Map.m_pins);
+
+                // A grave set up before the mod was installed holds only the game's spawn point.
+                ZDO zdo = ZDOMan.instance.CreateNewZDO(new Vector3(5f, 0f, 5f), "Player_tombstone".GetStableHashCode());
+                zdo.Set(ZDOVars.s_spawnPoint, zdo.m_position);
+                var grave = new GameObject("Player_tombstone");
+                grave.AddComponent<ZNetView>().m_zdo = zdo;
+                Minimap.PinData oldPin = Map.AddPin(zdo.m_position, Minimap.PinType.Death, "", true, false);
+                grave.AddComponent<TombStone>().OnTakeAllSuccess();
+                Assert.DoesNotContain(oldPin, Map.m_pins);
             }
             Minimap.PinData kept = Die(false, out _);
             Minimap.PinData keptToo = Die(true, out TombStone other);
@@ -87,6 +96,10 @@ namespace HUDCompassTests
             Assert.Equal(Color.red, tinted.GetColor("_Color"));
             Assert.Equal(Color.red, ((Texture2D)tinted.GetTexture("_MainTex")).GetPixels()[0]);
             Assert.Equal(Color.white, material.GetColor("_Color"));
+
+            // A second world load keeps the tinted materials.
+            ZNetScene.instance.Awake();
+            Assert.Same(tinted, copy.GetComponent<Renderer>().sharedMaterials[0]);
         }
     }
 }
