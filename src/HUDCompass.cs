@@ -242,9 +242,9 @@ namespace soldavex.ValheimMods
 
                 // The handler is detached while the value is written so this change does not call
                 // ManagePinVisibility again and loop back into the server and toggle.
-                Cfg.compassShowMyPlayerPin.ConfigEntry.SettingChanged -= (new EventHandler(SettingChanged_ShowMyPlayerPin));
+                Cfg.compassShowMyPlayerPin.ConfigEntry.SettingChanged -= SettingChanged_ShowMyPlayerPin;
                 Cfg.compassShowMyPlayerPin.Value = visibility_state;
-                Cfg.compassShowMyPlayerPin.ConfigEntry.SettingChanged += (new EventHandler(SettingChanged_ShowMyPlayerPin));
+                Cfg.compassShowMyPlayerPin.ConfigEntry.SettingChanged += SettingChanged_ShowMyPlayerPin;
             }
         }
 
@@ -302,9 +302,9 @@ namespace soldavex.ValheimMods
 
             // If forced to be on or off, update the toggled state of Show My Player Pin
             // either with forced value, or user's option from before the override
-            Cfg.compassShowMyPlayerPin.ConfigEntry.SettingChanged -= (new EventHandler(SettingChanged_ShowMyPlayerPin));
+            Cfg.compassShowMyPlayerPin.ConfigEntry.SettingChanged -= SettingChanged_ShowMyPlayerPin;
             Cfg.compassShowMyPlayerPin.Value = selfpin_state;
-            Cfg.compassShowMyPlayerPin.ConfigEntry.SettingChanged += (new EventHandler(SettingChanged_ShowMyPlayerPin));
+            Cfg.compassShowMyPlayerPin.ConfigEntry.SettingChanged += SettingChanged_ShowMyPlayerPin;
         }
 
         public static void SettingChanged_ShowCompass(object sender, EventArgs e)
@@ -480,14 +480,13 @@ namespace soldavex.ValheimMods
         }
         private static Sprite GetCheckedSprite(GameObject spritePrefab)
         {
-            Sprite _checkedSprite = null;
             // Clones the map's pin prefab and takes the sprite of its "Checked" child for the
             // check overlay; the clone is destroyed again.
             GameObject clone = UnityEngine.Object.Instantiate(spritePrefab);
-            _checkedSprite = clone?.transform?.Find("Checked")?.gameObject.GetComponent<Image>()?.sprite;
+            Sprite checkedSprite = clone?.transform?.Find("Checked")?.gameObject.GetComponent<Image>()?.sprite;
             UnityEngine.Object.Destroy(clone);
-            Log.Debug(_checkedSprite == null ? "Couldn't get checked sprite" : "Got checked sprite");
-            return _checkedSprite;
+            Log.Debug(checkedSprite == null ? "Couldn't get checked sprite" : "Got checked sprite");
+            return checkedSprite;
         }
 
         // Use a separate overlay so the icon can show checked state independently
@@ -629,9 +628,9 @@ namespace soldavex.ValheimMods
             if (Minimap.instance != null)
             {
                 // Normal operation, set it initially
-                Cfg.compassShowMyPlayerPin.ConfigEntry.SettingChanged -= (new EventHandler(SettingChanged_ShowMyPlayerPin));
+                Cfg.compassShowMyPlayerPin.ConfigEntry.SettingChanged -= SettingChanged_ShowMyPlayerPin;
                 Cfg.compassShowMyPlayerPin.Value = Minimap.instance.m_publicPosition.isOn; // Read current state of player toggle
-                Cfg.compassShowMyPlayerPin.ConfigEntry.SettingChanged += (new EventHandler(SettingChanged_ShowMyPlayerPin));
+                Cfg.compassShowMyPlayerPin.ConfigEntry.SettingChanged += SettingChanged_ShowMyPlayerPin;
             }
         }
 
@@ -654,7 +653,7 @@ namespace soldavex.ValheimMods
                         if (s_imageHelper.TryLoadImage(FILE_MASK, 1, 1, true, out Texture2D maskTexture) && maskTexture.width > 0)
                         {
                             // The mask pivot sits at half the compass width and at the mask's top.
-                            s_spriteMask = s_imageHelper.LoadSprite(maskTexture, (string)null, maskPivotX, maskTexture.height, 100f);
+                            s_spriteMask = s_imageHelper.LoadSprite(maskTexture, null, maskPivotX, maskTexture.height, 100f);
 
                             if (s_imageHelper.TryLoadImage(FILE_CENTER, 1, 1, true, out Texture2D centerTexture) && centerTexture.width > 0)
                             {
@@ -681,7 +680,7 @@ namespace soldavex.ValheimMods
         static class HudUpdateCompassPatch
         {
             [HarmonyPostfix]
-            static void Hud_Update_Prefix(Hud __instance)
+            static void Hud_Update_Postfix(Hud __instance)
             {
                 if (s_instance == null)
                 {
