@@ -9,6 +9,7 @@ using TMPro;
 using HarmonyLib;
 using BepInEx;
 using BepInEx.Configuration;
+using soldavex.ModSdk;
 
 namespace soldavex.ValheimMods
 {
@@ -78,7 +79,7 @@ namespace soldavex.ValheimMods
                 HUDCompass.Log.Debug($"Game_Start_DMM_Postfix");
                 // Registered per Game.Start because the routed RPC table belongs to the current
                 // session. The six generic types fix the wire order of the payload.
-                ZRoutedRpc.instance.Register<ZDOID, int, Vector3, long, bool, string>("AddMarkerFromServer", new RoutedMethod<ZDOID, int, Vector3, long, bool, string>.Method(RPC_AddMarkerFromServer));
+                ZRoutedRpc.instance.Register<ZDOID, int, Vector3, long, bool, string>("AddMarkerFromServer", RPC_AddMarkerFromServer);
                 HUDCompass.Log.Debug($"Registered RPC AddMarkerFromServer");
             }
         }
@@ -337,7 +338,7 @@ namespace soldavex.ValheimMods
                 marker.Nametag = null;
 
                 s_dmm.Markers.Add(marker.Zdoid, marker);
-                if ((int)HUDCompass.Log.LogLevel >= 4) { HUDCompass.Log.Debug($"Added {marker.Type.Name} Marker from Server: active {marker.IsActivePortal} tag {marker.Label}"); }
+                if (HUDCompass.Log.LogLevel >= ModVariables.DebugLogLevel) { HUDCompass.Log.Debug($"Added {marker.Type.Name} Marker from Server: active {marker.IsActivePortal} tag {marker.Label}"); }
             }
         }
 
@@ -361,11 +362,11 @@ namespace soldavex.ValheimMods
                 // adds. Invalid ZDOs are stripped after the scan.
                 if (zdo.GetPrefab() == prefab && !zdos.Contains(zdo))
                 {
-                    if ((int)HUDCompass.Log.LogLevel >= 4) { HUDCompass.Log.Debug($"Getting ZDO for {prefab} at {zdo.m_position}"); }
+                    if (HUDCompass.Log.LogLevel >= ModVariables.DebugLogLevel) { HUDCompass.Log.Debug($"Getting ZDO for {prefab} at {zdo.m_position}"); }
                     zdos.Add(zdo);
                 }
             }
-            zdos.RemoveAll(new Predicate<ZDO>(ZDOMan.InvalidZDO));
+            zdos.RemoveAll(ZDOMan.InvalidZDO);
             return true;
         }
 
@@ -405,8 +406,8 @@ namespace soldavex.ValheimMods
 
             foreach (GameObject item in ObjectDB.instance.m_items)
             {
-                ItemDrop item1 = item.GetComponent<ItemDrop>();
-                PieceTable pieceTable = item1?.m_itemData.m_shared.m_buildPieces;
+                ItemDrop itemDrop = item.GetComponent<ItemDrop>();
+                PieceTable pieceTable = itemDrop?.m_itemData.m_shared.m_buildPieces;
                 if (pieceTable != null)
                 {
                     foreach (GameObject p in pieceTable.m_pieces)
@@ -530,7 +531,7 @@ namespace soldavex.ValheimMods
                     // is drawn at full opacity.
                     marker.Creator = zdo.GetLong(ZDOVars.s_creator, HUDCompass.s_localPlayerID);
 
-                    if ((int)HUDCompass.Log.LogLevel >= 4) { HUDCompass.Log.Debug($"Added {marker.Type.Name} Marker from ZDO"); }
+                    if (HUDCompass.Log.LogLevel >= ModVariables.DebugLogLevel) { HUDCompass.Log.Debug($"Added {marker.Type.Name} Marker from ZDO"); }
                     s_dmm.Markers.Add(zdo.m_uid, marker);
                 }
             }
