@@ -25,14 +25,14 @@ public class MarkerType
     public Sprite Sprite { get; set; }
     public string Name { get; }
     public MarkerGroup Group { get; set; }
-    private DelegatedConfigEntry<bool> _showConifgEntry { get; }
+    private DelegatedConfigEntry<bool> _showConfigEntry { get; }
     public Minimap.PinType PinType { get; set; }
     
 
     /// <summary>
     /// Read each time it is used, so a config change takes effect without rebuilding this.
     /// </summary>
-    public bool Show => _showConifgEntry.Value;
+    public bool Show => _showConfigEntry.Value;
 
     public MarkerType(string prefab, Sprite sprite, string name, MarkerGroup group, Minimap.PinType pintype, DelegatedConfigEntry<bool> show)
     {
@@ -43,6 +43,6 @@ public class MarkerType
         Name = name;
         Group = group;
         PinType = pintype;
-        _showConifgEntry = show;
+        _showConfigEntry = show;
     }
 }

@@ -25,9 +25,8 @@ namespace soldavex.ValheimMods
 
         public void SetText(string text)
         {
-            var filtered = string.Empty;
             // The filtered text is what gets stored; a null result is stored as an empty string.
-            CensorShittyWords.Filter(text, out filtered);
+            CensorShittyWords.Filter(text, out string filtered);
             var nv = NView;
             if (!nv || !nv.IsValid()) return;
             // Ownership is claimed before writing so the change to the ZDO is kept.

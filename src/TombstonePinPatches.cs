@@ -117,7 +117,7 @@ private static class TombStone_OnTakeAllSuccess_Patch
 			return;
 		}
 
-		foreach (var pin in Minimap.instance?.m_pins)
+		foreach (var pin in Minimap.instance.m_pins)
 		{
 			// Matches within 0.1 units on the ground plane, since 0.1 squared is 0.01; height is
 			// ignored.
